@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Net.Sockets;
 using System.Windows.Forms;
 using Xunit;
 
@@ -32,6 +33,27 @@ namespace STEM2006.Tests
             Assert.Equal("typed", text);
             Assert.Equal(DialogResult.Cancel, showInput("typed", false, out text));
             Assert.Equal("", text);
+        }
+
+        [Fact]
+        public void FrmMain_StartShowsAcceptedClient_StopClosesPort()
+        {
+            using (FrmMain f = new FrmMain())
+            {
+                f.Show();
+                int port = TestUtil.FreePort();
+                f.m_ip.Text = TestUtil.Loopback;
+                f.m_clientPort.Text = port.ToString();
+                f.m_dcPort.Text = TestUtil.FreePort().ToString();
+                f.m_start.PerformClick();
+                using (TcpClient c = TestUtil.Connect(port))
+                {
+                    Assert.True(TestUtil.WaitFor(() => f.m_events.Items.Cast<string>().Any(l => l.Contains("sfAcceptClientConnection 127.0.0.1:"))));
+                    Assert.StartsWith("Clients: 1 ", f.m_counts.Text);
+                }
+                f.m_stop.PerformClick();
+                Assert.Throws<SocketException>(() => TestUtil.Connect(port));
+            }
         }
     }
 }
