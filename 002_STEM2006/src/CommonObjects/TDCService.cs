@@ -618,6 +618,7 @@ namespace STEM2006.CommonObjects
                             DateTime file = System.DateTime.Now;
                             string file1 = "uploadfile_" + psi.m_dcid + "_" + file.ToFileTime().ToString() + ".csv";
                             string dataDir = Path.GetFullPath(Path.Combine(Application.StartupPath, "Data"));
+                            Directory.CreateDirectory(dataDir);
                             string recvfile = Path.GetFullPath(Path.Combine(dataDir, file1));
                             if (!recvfile.StartsWith(dataDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                                 throw new IOException("Invalid upload file name: " + file1);
