@@ -13,6 +13,11 @@ namespace System.Data.OleDb
 
         public string ConnectionString { get; set; }
 
+        static OleDbConnection()
+        {
+            SqliteFunction.RegisterFunction(typeof(DateValueFunction));
+        }
+
         public OleDbCommand CreateCommand()
         {
             return new OleDbCommand(this);
@@ -32,7 +37,6 @@ namespace System.Data.OleDb
                     file = pair[1].Trim().Replace('\\', Path.DirectorySeparatorChar);
             }
             bool create = !File.Exists(file);
-            SqliteFunction.RegisterFunction(typeof(DateValueFunction));
             m_sqlite = new SqliteConnection("Data Source=" + file + ";Version=3");
             m_sqlite.Open();
             if (create)

@@ -35,10 +35,11 @@ namespace STEM2006.Tests
         public void Login_RefusesUnknownUserAndWrongPassword_AndNeedsAGoodKey()
         {
             TcpClient c = connect();
-            Assert.Equal("ApplyforCode::<error>There is no such user</error>", ask(c, login("nobody", "pw")));
             Assert.Equal("ApplyforCode::<error>Password error</error>", ask(c, login("bob", "bad")));
             DatabaseClass.addencrypt("0102", "short");
             Assert.Equal("ApplyforCode::<error>No code return</error>", ask(c, login("bob", "pw")));
+            // "No code return" is logged after the answer; the next answer comes once it is.
+            Assert.Equal("ApplyforCode::<error>There is no such user</error>", ask(c, login("nobody", "pw")));
             Assert.Equal(new[] { "bob Login", "bob No code return" }, logs());
         }
 

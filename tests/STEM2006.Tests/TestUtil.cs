@@ -16,13 +16,12 @@ namespace STEM2006.Tests
         public const string Loopback = "127.0.0.1";
 
         /// <summary>Opens a new database, made from the program's schema, in a folder of its own.</summary>
-        public static string NewDatabase()
+        public static void NewDatabase()
         {
             string dir = Path.Combine(Path.GetTempPath(), "stem-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "stem.sql"), Path.Combine(dir, "stem.sql"));
             DatabaseClass.init("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + dir + "\\" + DatabaseClass.DEFAULT_DATABASE);
-            return dir;
         }
 
         public static int FreePort()
