@@ -22,25 +22,31 @@ namespace BelnoRel.Sockets
             AutoEvent = true;
             m_work = true;
             m_th = new Thread(new ParameterizedThreadStart(workThread));
+            m_th.IsBackground = true;
             m_th.Start();
           
         }
 
         private void workThread(object obj)
         {
-            while (m_work)
+            try
             {
-                // OnReceive runs on the polling thread, not the UI thread, and fires again every
-                // 100 ms until the data is read.
-                if (Available > 0 && OnReceive != null)  OnReceive(this,null);
-                Thread.Sleep(100);
+                while (m_work)
+                {
+                    // OnReceive runs on the polling thread, not the UI thread, and fires again every
+                    // 100 ms until the data is read.
+                    if (AutoEvent && Available > 0 && OnReceive != null)  OnReceive(this,null);
+                    Thread.Sleep(100);
+                }
             }
+            // The socket can be disposed after the loop's check: the thread ends there.
+            catch (ObjectDisposedException) { }
         }
 
-        public void Dispose()
+        protected override void Dispose(bool disposing)
         {
             m_work = false;
-            base.Dispose();
+            base.Dispose(disposing);
         }
 
         public int WaitForData(int timeout)

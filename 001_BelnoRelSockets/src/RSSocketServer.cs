@@ -120,10 +120,10 @@ namespace BelnoRel.Sockets
                     // that closeClientSocket is tearing down.
                     lock (token)
                     {
-                        // A synchronous completion is handled by recursion, so a burst of
-                        // already-buffered data can nest calls deeply.
+                        // A synchronous completion is handed to the thread pool, so a burst of
+                        // already-buffered data does not nest calls.
                         if (!token.Closed)
-                            if (!token.Socket.ReceiveAsync(e)) processReceive(e);
+                            if (!token.Socket.ReceiveAsync(e)) System.Threading.ThreadPool.QueueUserWorkItem(o => processReceive(e));
                     }
                 }
                 else
@@ -150,10 +150,11 @@ namespace BelnoRel.Sockets
                     token.IP = ((IPEndPoint)(e.RemoteEndPoint)).Address.ToString();
                     token.Port = ((IPEndPoint)(e.RemoteEndPoint)).Port;
                     if(OnReceiveFrom!=null) OnReceiveFrom(this, token);
-
-                    if (!token.Closed)  
-                        if (!token.Socket.ReceiveFromAsync(e)) processReceiveFrom(e);
                 }
+                // An empty datagram or a receive error is not reported, but the next receive is
+                // still posted.
+                if (!token.Closed)
+                    if (!token.Socket.ReceiveFromAsync(e)) System.Threading.ThreadPool.QueueUserWorkItem(o => processReceiveFrom(e));
 
             }
             catch (Exception ex)
@@ -287,7 +288,7 @@ namespace BelnoRel.Sockets
                 {
                     token.Closed = true;
                     //关闭接受和发送功能
-                    token.Socket.Shutdown(SocketShutdown.Both);
+                    try { token.Socket.Shutdown(SocketShutdown.Both); } catch (SocketException) { }
 
                     //关闭socket
                     token.Socket.Close();
@@ -339,9 +340,8 @@ namespace BelnoRel.Sockets
                  m_listenToken.Socket.Bind(localEndPoint);
                  m_listenToken.RecvEventArg.RemoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
 
-                 // A synchronous completion here is not handled, so the datagram would not be
-                 // reported.
-                 m_listenToken.Socket.ReceiveFromAsync(m_listenToken.RecvEventArg);
+                 if (!m_listenToken.Socket.ReceiveFromAsync(m_listenToken.RecvEventArg))
+                     processReceiveFrom(m_listenToken.RecvEventArg);
                  Debug.WriteLine("start udp ok!  listen socket = {0} ", m_listenToken.Socket.Handle.ToString("X4"));
 
              }
@@ -373,9 +373,8 @@ namespace BelnoRel.Sockets
                 if (token.Closed) return false;
                 if (!token.Socket.SendAsync(token.SendEventArg))
                 {
-                   // On synchronous completion, the result reports success and leaves OutSend set
-                   // to that value.
-                   return token.OutSend = processSend(token.SendEventArg);
+                   // On synchronous completion, processSend clears OutSend and reports success.
+                   return processSend(token.SendEventArg);
                 }
             }
             return true;
@@ -410,8 +409,10 @@ namespace BelnoRel.Sockets
         public void  CloseSocket(int tid)
         {
             RSAsyncUserToken token = null;
-            // The lookup is not locked, so it can race with changes to the list on other threads.
-            if (!m_tokenList.TryGetValue(tid, out token)) return;
+            lock (m_tokenList)
+            {
+                if (!m_tokenList.TryGetValue(tid, out token)) return;
+            }
             closeClientSocket(token,false);
             
         }
@@ -433,7 +434,8 @@ namespace BelnoRel.Sockets
                 foreach (var item in m_tokenList)
                 {
                     item.Value.Closed = true;
-                    item.Value.Socket.Shutdown(SocketShutdown.Both);
+                    // A pending connect or a reset connection cannot be shut down; it is still closed.
+                    try { item.Value.Socket.Shutdown(SocketShutdown.Both); } catch (SocketException) { }
                     //关闭socket
                     item.Value.Socket.Close();
                     //清除资源

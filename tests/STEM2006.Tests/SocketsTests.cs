@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using BelnoRel.Sockets;
 using Xunit;
 using static STEM2006.Tests.TestUtil;
@@ -73,6 +75,8 @@ namespace STEM2006.Tests
             {
                 using (UdpClient u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
                 {
+                    // An empty datagram is not reported, but the server keeps receiving.
+                    u.Send(new byte[0], 0, Loopback, server.Port);
                     u.Send(Encoding.ASCII.GetBytes("hello"), 5, Loopback, server.Port);
                     Assert.True(WaitFor(() => data != null));
                     Assert.Equal("hello", data);
@@ -112,6 +116,16 @@ namespace STEM2006.Tests
                 server.PostConnect(Loopback, FreePort(), null);
                 Assert.True(WaitFor(() => connected != null));
                 Assert.False(connected.Connected);
+
+                // Stop closes a connection that is still pending: the listener's queue is full.
+                TcpListener full = new TcpListener(IPAddress.Loopback, 0);
+                full.Start(1);
+                int fullPort = ((IPEndPoint)full.LocalEndpoint).Port;
+                for (int i = 0; i < 3; i++) new TcpClient().ConnectAsync(IPAddress.Loopback, fullPort);
+                server.PostConnect(Loopback, fullPort, null);
+                server.Stop();
+                Assert.Equal(0, server.TokenCount);
+                full.Stop();
             }
             finally
             {
@@ -138,6 +152,12 @@ namespace STEM2006.Tests
                 Assert.True(WaitFor(() => raised));
                 sock.Receive(new byte[3]);
                 Assert.Equal(0, sock.WaitForData(100));
+
+                // The polling thread does not keep the process alive, and ends when the socket closes.
+                Thread th = (Thread)typeof(RSSocket).GetField("m_th", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sock);
+                Assert.True(th.IsBackground);
+                sock.Close();
+                Assert.True(th.Join(1000));
             }
             finally
             {
