@@ -35,12 +35,14 @@ namespace STEM2006.Tests
         public void Login_RefusesUnknownUserAndWrongPassword_AndNeedsAGoodKey()
         {
             TcpClient c = connect();
+            // With no key stored the login fails unanswered; the client's next message is answered.
+            Assert.True(send(c, login("bob", "pw")));
             Assert.Equal("ApplyforCode::<error>Password error</error>", ask(c, login("bob", "bad")));
             DatabaseClass.addencrypt("0102", "short");
             Assert.Equal("ApplyforCode::<error>No code return</error>", ask(c, login("bob", "pw")));
             // "No code return" is logged after the answer; the next answer comes once it is.
             Assert.Equal("ApplyforCode::<error>There is no such user</error>", ask(c, login("nobody", "pw")));
-            Assert.Equal(new[] { "bob Login", "bob No code return" }, logs());
+            Assert.Equal(new[] { "bob Login", "bob Login", "bob No code return" }, logs());
         }
 
         [Fact]
@@ -59,23 +61,31 @@ namespace STEM2006.Tests
         }
 
         [Fact]
-        public void Upload_WritesTheFileOnEnd_OrFailsAfterTenSeconds()
+        public void Upload_WritesEachClientsFileOnEnd_OrFailsAfterTenSeconds()
         {
-            string dataDir = Path.Combine(Application.StartupPath, "Data");
-            TcpClient c = connect();
-            c.GetStream().Write(Encoding.ASCII.GetBytes("FileUpload:<userName>bob</userName>\r\na,1\n"), 0, 41);
-            Assert.True(hasEvent(TEnumEvent.sfClientRecv));
+            TcpClient c = connect(), c2 = connect();
+            Assert.True(send(c, "FileUpload:<userName>bob</userName>\r\na,1\n"));
+            DateTime start = DateTime.Now;
+            Assert.True(send(c2, "FileUpload:<userName>amy</userName>\r\nx,9\n"));
             Assert.Equal("FileUpload:<u:<upload>File upload completed</upload>",
                 ask(c, "FileUpload:<userName>bob</userName>\r\nb,2\n:end"));
-            string log = logs().Single(l => l.StartsWith("bob upload file:uploadfile_bob_"));
-            string file = Path.Combine(dataDir, log.Substring("bob upload file:".Length));
-            Assert.Equal("a,1\nb,2\n:end", File.ReadAllText(file));
-            File.Delete(file);
+            Assert.Equal("a,1\nb,2\n:end", uploaded("bob"));
 
-            DateTime start = DateTime.Now;
-            c.GetStream().Write(Encoding.ASCII.GetBytes("FileUpload:<userName>bob</userName>\r\nc,3\n"), 0, 41);
-            Assert.Equal(":<error>File upload failed!!</error>", Encoding.ASCII.GetString(TestUtil.Receive(c)));
+            // amy's upload has no end: she is told it failed, and her next upload starts afresh.
+            Assert.Equal(":<error>File upload failed!!</error>", Encoding.ASCII.GetString(TestUtil.Receive(c2)));
             Assert.InRange((DateTime.Now - start).TotalSeconds, 9, 12);
+            ask(c2, "FileUpload:<userName>amy</userName>\r\ny\n:end");
+            Assert.Equal("y\n:end", uploaded("amy"));
+        }
+
+        /// <summary>Reads and deletes the file that the log names as the user's upload.</summary>
+        private static string uploaded(string user)
+        {
+            string log = logs().Single(l => l.StartsWith(user + " upload file:"));
+            string file = Path.Combine(Application.StartupPath, "Data", log.Substring((user + " upload file:").Length));
+            string text = File.ReadAllText(file);
+            File.Delete(file);
+            return text;
         }
     }
 }

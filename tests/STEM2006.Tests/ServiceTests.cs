@@ -62,8 +62,22 @@ namespace STEM2006.Tests
             string answer = Encoding.ASCII.GetString(Receive(c));
             // A connection stays locked (m_ops) until just after its answer is sent, and a message
             // for a locked connection is dropped.
-            WaitFor(() => m_service.m_dcDic.Values.Concat(m_service.m_clientDic.Values).All(p => p.m_ops == 0));
+            WaitFor(idle);
             return answer;
+        }
+
+        /// <summary>Sends a client message that gets no answer; true once the service has handled it.</summary>
+        protected bool send(TcpClient c, string data)
+        {
+            Func<int> received = () => { lock (m_events) return m_events.Count(e => e.Key == TEnumEvent.sfClientRecv); };
+            int n = received();
+            c.GetStream().Write(Encoding.ASCII.GetBytes(data), 0, data.Length);
+            return WaitFor(() => received() > n) && WaitFor(idle);
+        }
+
+        protected bool idle()
+        {
+            return m_service.m_dcDic.Values.Concat(m_service.m_clientDic.Values).All(p => p.m_ops == 0);
         }
     }
 
@@ -124,6 +138,9 @@ namespace STEM2006.Tests
             TcpClient d = device();
             TcpClient c = connect();
             ask(c, ID + ";PEAK\r");
+            // A frame too short to hold an event fails, and the device is still served after it.
+            d.GetStream().Write(Encoding.ASCII.GetBytes("EVENT"), 0, 5);
+            Assert.True(hasEvent(TEnumEvent.sfExcpetion) && WaitFor(idle));
             byte[] ev = Encoding.ASCII.GetBytes("EVENT ID").Concat(IDBytes).Concat(Encoding.ASCII.GetBytes("door open")).ToArray();
             d.GetStream().Write(ev, 0, ev.Length);
             Assert.Equal("EVENT ID" + ID + "door open", Encoding.ASCII.GetString(Receive(c)));

@@ -39,15 +39,12 @@ namespace STEM2006.CommonObjects
         private static object lockClient = new object();
         private RSSocketServer m_clientServer;
         private RSSocketServer m_dcServer;
-        public StringBuilder f = new StringBuilder();
-        private System.Timers.Timer t = new System.Timers.Timer(10000);
 
         public Dictionary<int, TSocketInfo> m_clientDic;
         public Dictionary<int, TSocketInfo> m_dcDic;
         public Dictionary<string, TSocketInfo> m_dcidDic;
 
         public delegate void TEventComm(TEnumEvent flag, TSocketInfo psi, string msg);
-        TSocketInfo p_client = null;
         public event TEventComm OnEvent;
 
         public string m_clientIP;
@@ -435,6 +432,7 @@ namespace STEM2006.CommonObjects
             psi.m_ip = token.IP;
             psi.m_port = token.Port;
             psi.m_connectType = 1;      //client
+            psi.m_timer.Elapsed += (s, e) => theout(psi);
             lock (lockClient)
             {
                 m_clientDic.Add(token.TID, psi);
@@ -604,10 +602,10 @@ namespace STEM2006.CommonObjects
                 if (psi.m_infoType == 6)
                 {
                     FileStream writer = null;
+                    StringBuilder f = psi.m_upload;
+                    System.Timers.Timer t = psi.m_timer;
                     t.AutoReset = true;
                     t.Enabled = true;
-                    p_client = psi;
-                    t.Elapsed += new ElapsedEventHandler(this.theout);
                     try
                     {
                         string userdat = Encoding.Default.GetString(token.RecvBuffer, 0, token.RecvLen);
@@ -629,7 +627,7 @@ namespace STEM2006.CommonObjects
                             else
                             {
                                 writer = File.OpenWrite(recvfile);
-                                writer.Position = writer.Length + 1;
+                                writer.Position = writer.Length;
                             }
                             writer.Write(Encoding.ASCII.GetBytes(f.ToString()), 0, f.Length);
                             f.Clear();
@@ -668,15 +666,18 @@ namespace STEM2006.CommonObjects
             }
             catch (Exception X)
             {
+                if (psi != null && psi.m_ops != 0)
+                    unlockClientSocketInfo(psi);
                 doEvent(TEnumEvent.sfExcpetion, null, X.Message + "\r\n" + X.StackTrace);
             }
         }
 
-        public void theout(object source, ElapsedEventArgs e)
+        public void theout(TSocketInfo p_client)
         {
             string data6 = ":<error>File upload failed!!</error>";
             m_clientServer.PostSend(p_client.m_socket, Encoding.ASCII.GetBytes(data6), 0, data6.Length);
-            t.Stop();
+            p_client.m_timer.Stop();
+            p_client.m_upload.Clear();
         }
 
         private void OnDCAccept(object sender, RSUserToken token)
@@ -814,6 +815,8 @@ namespace STEM2006.CommonObjects
             }
             catch (Exception X)
             {
+                if (psi2 != null && psi2.m_ops != 0)
+                    unlockDCSocketInfo(psi2);
                 doEvent(TEnumEvent.sfExcpetion, null, psi2.m_dcid + X.Message + "\r\n" + X.StackTrace);
             }
         }

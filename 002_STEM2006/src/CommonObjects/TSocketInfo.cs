@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 
 namespace STEM2006.CommonObjects
 {
@@ -32,6 +33,8 @@ namespace STEM2006.CommonObjects
         /// </summary>
         public byte    m_reqSeq = 0;
         public object m_object = null;
+        public StringBuilder m_upload = new StringBuilder();          //file upload received so far
+        public System.Timers.Timer m_timer = new System.Timers.Timer(10000); //fails an upload not ended in time
 
         public TSocketInfo()
         {
