@@ -90,7 +90,7 @@ namespace BelnoRel.Sockets
                 {
                     return true;
                 }
-                else closeClientSocket((RSAsyncUserToken)e.UserToken);
+                else closeClientSocket(token);
             }
             catch (Exception ex)
             {
@@ -127,7 +127,7 @@ namespace BelnoRel.Sockets
                     }
                 }
                 else
-                { closeClientSocket((RSAsyncUserToken)e.UserToken); }
+                { closeClientSocket(token); }
             }
             catch (Exception ex)
             {                               
@@ -191,7 +191,7 @@ namespace BelnoRel.Sockets
                     if (OnConnect != null) OnConnect(this, token);
                     // A failed connect is already reported through OnConnect with Connected false,
                     // so OnClose is suppressed.
-                    closeClientSocket((RSAsyncUserToken)e.UserToken,false);
+                    closeClientSocket(token,false);
                 }
                 
             }

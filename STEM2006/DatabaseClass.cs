@@ -164,7 +164,6 @@ namespace STEM2006
             m_cmd.CommandText = strsql;
             m_cmd.Parameters.Clear();
             m_cmd.Parameters.AddWithValue("@username", username);
-            var tststr=m_cmd.CommandText.ToString();
             OleDbDataReader dr = m_cmd.ExecuteReader();
             while (dr.Read())
             {
@@ -188,7 +187,6 @@ namespace STEM2006
             m_cmd.CommandText = strsql;
             m_cmd.Parameters.Clear();
             m_cmd.Parameters.AddWithValue("@username", username);
-            var tststr = m_cmd.CommandText.ToString();
             OleDbDataReader dr = m_cmd.ExecuteReader();
             boo = dr.HasRows;
 
@@ -206,7 +204,6 @@ namespace STEM2006
             m_cmd.CommandText = strsql;
             m_cmd.Parameters.Clear();
             m_cmd.Parameters.AddWithValue("@usercode", usercode);
-            var tststr = m_cmd.CommandText.ToString();
             OleDbDataReader dr = m_cmd.ExecuteReader();
             while (dr.Read())
             {
@@ -230,7 +227,6 @@ namespace STEM2006
             m_cmd.CommandText = strsql;
             m_cmd.Parameters.Clear();
             m_cmd.Parameters.AddWithValue("@usercode", usercode);
-            var tststr = m_cmd.CommandText.ToString();
             OleDbDataReader dr = m_cmd.ExecuteReader();
             boo = dr.HasRows;
             

@@ -4,13 +4,11 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Windows.Forms;
-using BelnoRel;
 using System.Threading;
 using BelnoRel.Sockets;
 using BelnoRel.Tools;
 using System.Diagnostics;
 using System.IO;
-using System.Timers;
 
 namespace STEM2006.CommonObjects
 {
@@ -275,7 +273,7 @@ namespace STEM2006.CommonObjects
 
         private bool fillClientSocketInfo(TSocketInfo psi, byte[] dataAddr, int len)
         {
-            if (len > (2048 - 20))
+            if (len > (TSocketInfo.MAX_BUFFER - 20))
                 return false;
             if (len < 8)
                 return false;
@@ -294,7 +292,7 @@ namespace STEM2006.CommonObjects
                     psi.m_infoType = 2;
                 return true;
             }
-            if (psi.m_buf[8] == 0xE6 && psi.m_buf[10] == 0x0C && (((int)psi.m_buf[6] * 256 + (int)psi.m_buf[7]) == len - 8))
+            if (psi.m_buf[8] == 0xE6 && psi.m_buf[10] == 0x0C && ((psi.m_buf[6] * 256 + psi.m_buf[7]) == len - 8))
             {
                 if (psi.m_dcid.Length == 0)
                     psi.m_dcid = Encoding.Default.GetString(psi.m_buf, 11, 12);
@@ -336,13 +334,13 @@ namespace STEM2006.CommonObjects
 
         private bool fillDCSocketInfo(TSocketInfo psi, byte[] dataAddr, int len)
         {
-            if (len > (2048 - 20))
+            if (len > (TSocketInfo.MAX_BUFFER - 20))
                 return false;
-            if (psi.m_bufLen + len >= 2048)
+            if (psi.m_bufLen + len >= TSocketInfo.MAX_BUFFER)
                 return false;
 
-            if (!((dataAddr[0] != (byte)'[') && (dataAddr[0] != (byte)'R') &&
-               (dataAddr[0] != (byte)'E')) || (dataAddr[8] == 0xE6))
+            if (!((dataAddr[0] != '[') && (dataAddr[0] != 'R') &&
+               (dataAddr[0] != 'E')) || (dataAddr[8] == 0xE6))
                 psi.m_bufLen = 0;
             Buffer.BlockCopy(dataAddr, 0, psi.m_buf, psi.m_bufLen, len);
             psi.m_bufLen += len;
@@ -357,8 +355,8 @@ namespace STEM2006.CommonObjects
                 return true;
             }
 
-            if ((psi.m_buf[0] == (byte)'[') && (psi.m_buf[11] == (byte)'\\') &&
-                psi.m_buf[psi.m_bufLen - 1] == (byte)']')
+            if ((psi.m_buf[0] == '[') && (psi.m_buf[11] == '\\') &&
+                psi.m_buf[psi.m_bufLen - 1] == ']')
             {
                 psi.m_time = DateTime.Now;
                 if (psi.m_dcid.Length == 0)
@@ -369,13 +367,13 @@ namespace STEM2006.CommonObjects
                 psi.m_dataLen = psi.m_buf[12] * 256 + psi.m_buf[13];
                 psi.m_dataPos = 14;
                 psi.m_reqSeq = psi.m_buf[4];
-                if (psi.m_dataLen >= (2048 - 20))
+                if (psi.m_dataLen >= (TSocketInfo.MAX_BUFFER - 20))
                     psi.m_dataLen = 0;
                 return true;
             }
 
-            if ((psi.m_buf[0] == (byte)'E') && (psi.m_buf[1] == (byte)'V') &&
-                (psi.m_buf[2] == (byte)'E') && (psi.m_buf[3] == (byte)'N'))
+            if ((psi.m_buf[0] == 'E') && (psi.m_buf[1] == 'V') &&
+                (psi.m_buf[2] == 'E') && (psi.m_buf[3] == 'N'))
             {
                 psi.m_infoType = 3;
                 psi.m_dcid = psi.m_buf[8].ToString("X2") + psi.m_buf[9].ToString("X2")
@@ -386,7 +384,7 @@ namespace STEM2006.CommonObjects
                 psi.m_dataLen = psi.m_bufLen - SPEC_LENGTH_REC;
                 return true;
             }
-            if (psi.m_buf[8] == 0xE6 && psi.m_buf[10] == 0x0C && (((int)psi.m_buf[6] * 256 + (int)psi.m_buf[7]) == len - 8))
+            if (psi.m_buf[8] == 0xE6 && psi.m_buf[10] == 0x0C && ((psi.m_buf[6] * 256 + psi.m_buf[7]) == len - 8))
             {
                 if (psi.m_dcid.Length == 0)
                     psi.m_dcid = Encoding.Default.GetString(psi.m_buf, 11, 12);
@@ -414,14 +412,14 @@ namespace STEM2006.CommonObjects
             psi.m_buf[9] = Convert.ToByte(psi.m_dcid.Substring(8, 2), 16);
             psi.m_buf[10] = Convert.ToByte(psi.m_dcid.Substring(10, 2), 16);
             psi.m_buf[11] = (byte)'\\';
-            psi.m_buf[12] = (byte)((int)len / 256);
-            psi.m_buf[13] = (byte)((int)len % 256);
+            psi.m_buf[12] = (byte)(len / 256);
+            psi.m_buf[13] = (byte)(len % 256);
             Buffer.BlockCopy(buf, bufOffest, psi.m_buf, 14, len);
             for (int i = 0; i < (len + 14); i++)
                 ck += psi.m_buf[i];
             psi.m_buf[14 + len] = ck;
             psi.m_buf[15 + len] = (byte)']';
-            psi.m_bufLen = len + (2 + 6 + 4 + 4); ;
+            psi.m_bufLen = len + (2 + 6 + 4 + 4);
         }
 
         private void OnClientAccept(object sender, RSUserToken token)
@@ -535,7 +533,7 @@ namespace STEM2006.CommonObjects
                 {
                     List<Tuser> userList;
                     List<Tencrypt> encryptList;
-                    DateTime lc = System.DateTime.Now;
+                    DateTime lc = DateTime.Now;
                     userList = new List<Tuser>();
                     DatabaseClass.getusernameList(psi.m_dcid, userList);
                     if (userList.Count == 0)
@@ -613,7 +611,7 @@ namespace STEM2006.CommonObjects
                         if (userdat.IndexOf(":end") > 0)
                         {
                             f.Append(userdat.Substring(xmlidx));
-                            DateTime file = System.DateTime.Now;
+                            DateTime file = DateTime.Now;
                             string file1 = "uploadfile_" + psi.m_dcid + "_" + file.ToFileTime().ToString() + ".csv";
                             string dataDir = Path.GetFullPath(Path.Combine(Application.StartupPath, "Data"));
                             Directory.CreateDirectory(dataDir);
@@ -773,7 +771,7 @@ namespace STEM2006.CommonObjects
                     string data = "EVENT ID"
                        + psi2.m_dcid + Encoding.Default.GetString(psi2.m_buf, psi2.m_dataPos, psi2.m_dataLen);
                     doEvent(TEnumEvent.sfDCEvent, psi2, data);
-                    psi = lockClientSocketInfo((int)psi2.m_socketObj, false);
+                    psi = lockClientSocketInfo(psi2.m_socketObj, false);
                     if (psi == null)
                     {
                         unlockDCSocketInfo(psi2);
@@ -786,7 +784,7 @@ namespace STEM2006.CommonObjects
                 }
                 if (psi2.m_infoType == 4)
                 {
-                    psi = lockClientSocketInfo((int)psi2.m_socketObj, false);
+                    psi = lockClientSocketInfo(psi2.m_socketObj, false);
                     if (psi == null)
                     {
                         unlockDCSocketInfo(psi2);
@@ -800,7 +798,7 @@ namespace STEM2006.CommonObjects
                     m_clientServer.PostSend(psi.m_socket, psi.m_buf, 0, psi.m_bufLen);
                     return;
                 }
-                psi = lockClientSocketInfo((int)psi2.m_socketObj, false);
+                psi = lockClientSocketInfo(psi2.m_socketObj, false);
                 if (psi == null)
                 {
                     unlockDCSocketInfo(psi2);
