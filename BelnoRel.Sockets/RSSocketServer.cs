@@ -355,7 +355,7 @@ namespace BelnoRel.Sockets
         /// At most one send can be outstanding per token; a second call returns false until the
         /// first completes.
         /// </summary>
-        public bool PostSend(int tid, byte[] buf, int bufOffest, int len)
+        public bool PostSend(int tid, byte[] buf, int bufOffset, int len)
         {
             RSAsyncUserToken token = null;
             lock (m_tokenList)
@@ -366,7 +366,7 @@ namespace BelnoRel.Sockets
                 if (token.OutSend) return false;
                 token.OutSend = true;
             }
-            token.SendEventArg.SetBuffer(buf, bufOffest, len);
+            token.SendEventArg.SetBuffer(buf, bufOffset, len);
             //再判断一次是否已关闭
             lock (token)
             {

@@ -326,9 +326,9 @@ namespace STEM2006.CommonObjects
             return false;
         }
 
-        private void fillClientBuffer(TSocketInfo psi, byte[] buf, int bufOffest, int len)
+        private void fillClientBuffer(TSocketInfo psi, byte[] buf, int bufOffset, int len)
         {
-            Buffer.BlockCopy(buf, bufOffest, psi.m_buf, 13, len);
+            Buffer.BlockCopy(buf, bufOffset, psi.m_buf, 13, len);
             psi.m_bufLen = 13 + len;
         }
 
@@ -397,7 +397,7 @@ namespace STEM2006.CommonObjects
             return false;
         }
 
-        private void fillDCBuffer(TSocketInfo psi, byte[] buf, int bufOffest, int len)
+        private void fillDCBuffer(TSocketInfo psi, byte[] buf, int bufOffset, int len)
         {
             byte ck = 0;
             psi.m_buf[0] = (byte)'[';
@@ -414,7 +414,7 @@ namespace STEM2006.CommonObjects
             psi.m_buf[11] = (byte)'\\';
             psi.m_buf[12] = (byte)(len / 256);
             psi.m_buf[13] = (byte)(len % 256);
-            Buffer.BlockCopy(buf, bufOffest, psi.m_buf, 14, len);
+            Buffer.BlockCopy(buf, bufOffset, psi.m_buf, 14, len);
             for (int i = 0; i < (len + 14); i++)
                 ck += psi.m_buf[i];
             psi.m_buf[14 + len] = ck;
@@ -430,7 +430,7 @@ namespace STEM2006.CommonObjects
             psi.m_ip = token.IP;
             psi.m_port = token.Port;
             psi.m_connectType = 1;      //client
-            psi.m_timer.Elapsed += (s, e) => theout(psi);
+            psi.m_timer.Elapsed += (s, e) => uploadTimeout(psi);
             lock (lockClient)
             {
                 m_clientDic.Add(token.TID, psi);
@@ -533,13 +533,13 @@ namespace STEM2006.CommonObjects
                 {
                     List<Tuser> userList;
                     List<Tencrypt> encryptList;
-                    DateTime lc = DateTime.Now;
+                    DateTime now = DateTime.Now;
                     userList = new List<Tuser>();
                     DatabaseClass.getusernameList(psi.m_dcid, userList);
                     if (userList.Count == 0)
                     {
-                        string data1 = ":<error>There is no such user</error>";
-                        fillClientBuffer(psi, Encoding.ASCII.GetBytes(data1), 0, data1.Length);
+                        string reply = ":<error>There is no such user</error>";
+                        fillClientBuffer(psi, Encoding.ASCII.GetBytes(reply), 0, reply.Length);
                         m_clientServer.PostSend(psi.m_socket, psi.m_buf, 0, psi.m_bufLen);
                         unlockClientSocketInfo(psi);
                         return;
@@ -547,8 +547,8 @@ namespace STEM2006.CommonObjects
 
                     if (psi.m_pasw != userList.First().password)
                     {
-                        string data2 = ":<error>Password error</error>";
-                        fillClientBuffer(psi, Encoding.ASCII.GetBytes(data2), 0, data2.Length);
+                        string reply = ":<error>Password error</error>";
+                        fillClientBuffer(psi, Encoding.ASCII.GetBytes(reply), 0, reply.Length);
                         m_clientServer.PostSend(psi.m_socket, psi.m_buf, 0, psi.m_bufLen);
                         unlockClientSocketInfo(psi);
                         return;
@@ -562,31 +562,31 @@ namespace STEM2006.CommonObjects
                     if (key_dsf.Length != 17)
                     {
                         doEvent(TEnumEvent.sfExcpetion, null, "The Keys error!!\r\n");
-                        string data3 = ":<error>No code return</error>";
-                        fillClientBuffer(psi, Encoding.ASCII.GetBytes(data3), 0, data3.Length);
+                        string reply = ":<error>No code return</error>";
+                        fillClientBuffer(psi, Encoding.ASCII.GetBytes(reply), 0, reply.Length);
                         m_clientServer.PostSend(psi.m_socket, psi.m_buf, 0, psi.m_bufLen);
                         unlockClientSocketInfo(psi);
                         DatabaseClass.addlog(userList.First().username, "No code return");
                         return;
                     }
                     RSTools.dsf_unpack(key_dsf, key);
-                    int data = RSTools.dsf_genACD((lc.Year) - 2000, lc.Month, lc.Day, int.Parse(userList.First().utcode),
+                    int result = RSTools.dsf_genACD((now.Year) - 2000, now.Month, now.Day, int.Parse(userList.First().utcode),
                        int.Parse(userList.First().usercode), key, src);
-                    if (data != 1)
+                    if (result != 1)
                     {
-                        string data3 = ":<error>No code return</error>";
-                        fillClientBuffer(psi, Encoding.ASCII.GetBytes(data3), 0, data3.Length);
+                        string reply = ":<error>No code return</error>";
+                        fillClientBuffer(psi, Encoding.ASCII.GetBytes(reply), 0, reply.Length);
                         m_clientServer.PostSend(psi.m_socket, psi.m_buf, 0, psi.m_bufLen);
 
                         DatabaseClass.addlog(userList.First().username, "No code return");
                     }
                     else
                     {
-                        string data5 = Encoding.Default.GetString(src, 0, src.Length);
-                        data5 = "<mac>" + data5 + "</mac>";
-                        fillClientBuffer(psi, Encoding.ASCII.GetBytes(data5), 0, data5.Length);
+                        string reply = Encoding.Default.GetString(src, 0, src.Length);
+                        reply = "<mac>" + reply + "</mac>";
+                        fillClientBuffer(psi, Encoding.ASCII.GetBytes(reply), 0, reply.Length);
                         m_clientServer.PostSend(psi.m_socket, psi.m_buf, 0, psi.m_bufLen);
-                        DatabaseClass.addlog(userList.First().username, data5);
+                        DatabaseClass.addlog(userList.First().username, reply);
                     }
                     doComm(TEnumEvent.sfClientSend, psi);
                     if (psi2 != null)
@@ -611,13 +611,13 @@ namespace STEM2006.CommonObjects
                         if (userdat.IndexOf(":end") > 0)
                         {
                             f.Append(userdat.Substring(xmlidx));
-                            DateTime file = DateTime.Now;
-                            string file1 = "uploadfile_" + psi.m_dcid + "_" + file.ToFileTime().ToString() + ".csv";
+                            DateTime now = DateTime.Now;
+                            string fileName = "uploadfile_" + psi.m_dcid + "_" + now.ToFileTime().ToString() + ".csv";
                             string dataDir = Path.GetFullPath(Path.Combine(Application.StartupPath, "Data"));
                             Directory.CreateDirectory(dataDir);
-                            string recvfile = Path.GetFullPath(Path.Combine(dataDir, file1));
+                            string recvfile = Path.GetFullPath(Path.Combine(dataDir, fileName));
                             if (!recvfile.StartsWith(dataDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-                                throw new IOException("Invalid upload file name: " + file1);
+                                throw new IOException("Invalid upload file name: " + fileName);
                             if (!File.Exists(recvfile))
                             {
                                 writer = File.Create(recvfile);
@@ -630,10 +630,10 @@ namespace STEM2006.CommonObjects
                             writer.Write(Encoding.ASCII.GetBytes(f.ToString()), 0, f.Length);
                             f.Clear();
                             t.Stop();
-                            string data6 = ":<upload>File upload completed</upload>";
-                            fillClientBuffer(psi, Encoding.ASCII.GetBytes(data6), 0, data6.Length);
+                            string reply = ":<upload>File upload completed</upload>";
+                            fillClientBuffer(psi, Encoding.ASCII.GetBytes(reply), 0, reply.Length);
                             m_clientServer.PostSend(psi.m_socket, psi.m_buf, 0, psi.m_bufLen);
-                            DatabaseClass.addlog(psi.m_dcid, "upload file:" + file1);
+                            DatabaseClass.addlog(psi.m_dcid, "upload file:" + fileName);
                         }
                         else
                         {
@@ -644,8 +644,8 @@ namespace STEM2006.CommonObjects
                     {
                         fillClientBuffer(psi, Encoding.ASCII.GetBytes("File open failed\r\n"), 0, 18);
                         Console.WriteLine("File open failed{0}", e.ToString());
-                        string data6 = ":<error>File upload failed</error>";
-                        fillClientBuffer(psi, Encoding.ASCII.GetBytes(data6), 0, data6.Length);
+                        string reply = ":<error>File upload failed</error>";
+                        fillClientBuffer(psi, Encoding.ASCII.GetBytes(reply), 0, reply.Length);
                         m_clientServer.PostSend(psi.m_socket, psi.m_buf, 0, psi.m_bufLen);
                     }
                     finally
@@ -670,12 +670,12 @@ namespace STEM2006.CommonObjects
             }
         }
 
-        public void theout(TSocketInfo p_client)
+        public void uploadTimeout(TSocketInfo psi)
         {
-            string data6 = ":<error>File upload failed!!</error>";
-            m_clientServer.PostSend(p_client.m_socket, Encoding.ASCII.GetBytes(data6), 0, data6.Length);
-            p_client.m_timer.Stop();
-            p_client.m_upload.Clear();
+            string reply = ":<error>File upload failed!!</error>";
+            m_clientServer.PostSend(psi.m_socket, Encoding.ASCII.GetBytes(reply), 0, reply.Length);
+            psi.m_timer.Stop();
+            psi.m_upload.Clear();
         }
 
         private void OnDCAccept(object sender, RSUserToken token)
